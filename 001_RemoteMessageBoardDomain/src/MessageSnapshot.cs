@@ -1,0 +1,34 @@
+namespace RemoteMessageBoard.Domain;
+
+/// <summary>
+/// Record equality compares the three lists by reference, so two snapshots with equal contents but
+/// separate lists are not equal.
+/// </summary>
+public sealed record MessageSnapshot(
+    Guid Id,
+    Guid ParentId,
+    string Content,
+    DateTimeOffset SubmittedAt,
+    MessageStatus Status,
+    DateTimeOffset? ApprovedAt,
+    DateTimeOffset? ExpiresAt,
+    bool IsAnonymous,
+    MessageRejectionReason? RejectionReason,
+    string RejectionDetails,
+    DateTimeOffset? ReviewedAt,
+    DateTimeOffset? WithdrawnAt,
+    int Revision,
+    IReadOnlyList<MessageVersion> Versions,
+    IReadOnlyList<MessageReviewRound> ReviewRounds,
+    IReadOnlyList<MessageAuditEntry> AuditEntries);
+
+public sealed class MessageConcurrencyException : InvalidOperationException
+{
+    public int ExpectedRevision { get; }
+    public int ActualRevision { get; }
+}
+
+public sealed class MessageIdempotencyConflictException : InvalidOperationException
+{
+    public Guid CommandId { get; }
+}

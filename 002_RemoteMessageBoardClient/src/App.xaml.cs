@@ -1,0 +1,5 @@
+namespace RemoteMessageBoard.Client;
+
+public partial class App : System.Windows.Application
+{
+}
