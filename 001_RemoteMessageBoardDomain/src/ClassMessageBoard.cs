@@ -305,8 +305,8 @@ public sealed class ClassMessageBoard
                 _reviewRounds.Count + 1,
                 reviewerId,
                 MessageReviewOutcome.Approved,
-                reason: null,
-                details: null,
+                RejectionReason: null,
+                RejectionDetails: null,
                 approvedAt));
 
             CompleteCommand(

@@ -24,11 +24,24 @@ public sealed record MessageSnapshot(
 
 public sealed class MessageConcurrencyException : InvalidOperationException
 {
+    public MessageConcurrencyException(int expectedRevision, int actualRevision)
+        : base($"留言已被修改：期望修订 {expectedRevision}，当前修订 {actualRevision}。")
+    {
+        ExpectedRevision = expectedRevision;
+        ActualRevision = actualRevision;
+    }
+
     public int ExpectedRevision { get; }
     public int ActualRevision { get; }
 }
 
 public sealed class MessageIdempotencyConflictException : InvalidOperationException
 {
+    public MessageIdempotencyConflictException(Guid commandId)
+        : base($"命令 ID {commandId} 已用于其他操作或内容。")
+    {
+        CommandId = commandId;
+    }
+
     public Guid CommandId { get; }
 }
