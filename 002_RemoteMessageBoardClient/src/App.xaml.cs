@@ -1,5 +1,8 @@
 namespace RemoteMessageBoard.Client;
 
+/// <summary>
+/// Interaction logic for App.xaml
+/// </summary>
 public partial class App : System.Windows.Application
 {
 }

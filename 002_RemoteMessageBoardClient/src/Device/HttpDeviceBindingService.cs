@@ -9,9 +9,15 @@ namespace RemoteMessageBoard.Client.Device;
 /// </summary>
 /// <remarks>
 /// <para>仅接受显式基址的独立 HTTP 客户端，不访问宿主文档或全局默认地址。远程终止和取消都可能携带未知结果；任何无法确认成功的情况都将令牌保持在本方法之外。</para>
+/// <para>Posts the one-time code to the server and treats any reply it cannot fully verify as an
+/// unknown outcome, not a rejection.</para>
 /// </remarks>
 public sealed class HttpDeviceBindingService : IDeviceBindingService
 {
+    /// <summary>
+    /// Sent as the expected revision and required back in the response; a mismatch means the
+    /// outcome is unknown.
+    /// </summary>
     private const int OneTimeCodeRevision = 1;
     private const int MaximumBindingCodeLength = 128;
     /// <summary>
@@ -29,6 +35,7 @@ public sealed class HttpDeviceBindingService : IDeviceBindingService
     public HttpDeviceBindingService(HttpClient httpClient, string clientVersion)
     {
         _httpClient = httpClient ?? throw new ArgumentNullException(nameof(httpClient));
+        // The request uses a relative path, so a base address is required.
         if (_httpClient.BaseAddress is null)
         {
             throw new ArgumentException("HTTP 客户端必须配置服务端基址。", nameof(httpClient));
@@ -55,7 +62,8 @@ public sealed class HttpDeviceBindingService : IDeviceBindingService
 
         string normalizedCode = bindingCode.Trim();
         // The limit applies after trimming, so a 128-character code padded with spaces is still
-        // accepted.
+        // accepted. Same limit as the coordinator; here it is a programming error, so it throws
+        // instead of returning a result.
         if (normalizedCode.Length > MaximumBindingCodeLength)
         {
             throw new ArgumentException("绑定码格式无效。", nameof(bindingCode));
@@ -183,51 +191,4 @@ public sealed class HttpDeviceBindingService : IDeviceBindingService
         public override string ToString()
             => $"{nameof(DeviceBindingResponse)} {{ BindingId = {BindingId}, SchoolId = {SchoolId}, ClassId = {ClassId}, DeviceId = {DeviceId}, DeviceToken = ***, Revision = {Revision}, MinimumSupportedVersion = {MinimumSupportedVersion}, TokenReturned = {TokenReturned} }}";
     }
-}
-
-/// <summary>一次设备绑定请求的明确结果。</summary>
-public sealed class DeviceBindingResult
-{
-    private DeviceBindingResult(DeviceBindingCredential? credential, DeviceBindingFailure failure)
-    {
-        Credential = credential;
-        Failure = failure;
-    }
-
-    /// <summary>获取请求是否确认成功。</summary>
-    public bool IsSuccess => Credential is not null && Failure == DeviceBindingFailure.None;
-
-    /// <summary>获取成功时的设备凭证。</summary>
-    public DeviceBindingCredential? Credential { get; }
-
-    /// <summary>获取失败时的具体原因。</summary>
-    public DeviceBindingFailure Failure { get; }
-
-    /// <summary>创建成功结果。</summary>
-    /// <param name="credential">绑定成功后返回的令牌信封。</param>
-    public static DeviceBindingResult Success(DeviceBindingCredential credential)
-    {
-        ArgumentNullException.ThrowIfNull(credential);
-        return new DeviceBindingResult(credential, DeviceBindingFailure.None);
-    }
-
-    /// <summary>创建失败结果。</summary>
-    /// <param name="failure">具体失败原因；不得为零值。</param>
-    public static DeviceBindingResult Rejected(DeviceBindingFailure failure)
-    {
-        // Zero is rejected so every failed result carries a nonzero reason and never looks like
-        // success.
-        if ((int)failure == 0)
-        {
-            throw new ArgumentOutOfRangeException(nameof(failure));
-        }
-        return new DeviceBindingResult(null, failure);
-    }
-
-    /// <summary>返回不会包含设备令牌的诊断文本。</summary>
-    public override string ToString()
-        => nameof(DeviceBindingResult)
-            + " { IsSuccess = " + IsSuccess
-            + ", Failure = " + Failure
-            + ", Credential = " + (Credential is null ? "null" : "***") + " }";
 }

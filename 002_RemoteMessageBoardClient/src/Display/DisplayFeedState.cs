@@ -11,5 +11,8 @@ public sealed record DisplayFeedState(
     IReadOnlyList<DisplayCard> Cards,
     Guid? ScrollAnchorMessageId = null)
 {
+    /// <summary>
+    /// Only the card count decides emptiness; a scroll anchor does not.
+    /// </summary>
     public bool IsEmpty => Cards.Count == 0;
 }

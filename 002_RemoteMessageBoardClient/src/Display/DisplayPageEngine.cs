@@ -3,12 +3,11 @@ using System.Windows.Media.Animation;
 
 namespace RemoteMessageBoard.Client.Display;
 
-public sealed record DisplayPage(int StartIndex, int Count);
-
-/// <summary>
+/// <summary>纯状态机：不依赖计时器或 UI，测试可直接推进时间和调整卡片高度。</summary>
+/// <remarks>
 /// Splits cards into viewport-sized pages and turns them on a timer. Hover and manual pauses are
 /// kept apart, so clearing one leaves the other in force.
-/// </summary>
+/// </remarks>
 public sealed class DisplayPageEngine
 {
     private IReadOnlyList<Guid> _cardIds = [];
@@ -37,6 +36,10 @@ public sealed class DisplayPageEngine
         _elapsed = TimeSpan.Zero;
     }
 
+    /// <summary>
+    /// Heights must pair one-to-one with ids, and every height and the viewport must be finite and
+    /// positive, or nothing changes and it throws.
+    /// </summary>
     public void SetCards(IReadOnlyList<Guid> cardIds, IReadOnlyList<double> cardHeights, double viewportHeight)
     {
         ArgumentNullException.ThrowIfNull(cardIds);
@@ -97,6 +100,7 @@ public sealed class DisplayPageEngine
         _elapsed += elapsed;
         var duration = PageDuration(Speed);
         if (_elapsed < duration) return;
+        // 大跨度推进（如从 UI 计时暂停中恢复）时直接跳转，避免逐页循环。
         // Several pages may pass in one call. At 25 s per page, 60 s moves two pages and carries
         // 10 s.
         var complete = _elapsed.Ticks / duration.Ticks;
@@ -108,7 +112,8 @@ public sealed class DisplayPageEngine
     {
         if (PageCount <= 1) return;
         // Moves one page whatever the magnitude. The outer modulo keeps the index non-negative, so
-        // going back from page 0 wraps to the last page.
+        // going back from page 0 wraps to the last page. Zero keeps the page but restarts its
+        // timer.
         PageIndex = ((PageIndex + Math.Sign(direction)) % PageCount + PageCount) % PageCount;
         _elapsed = TimeSpan.Zero;
     }
@@ -120,25 +125,4 @@ public sealed class DisplayPageEngine
         DisplaySpeed.Fast => TimeSpan.FromSeconds(15),
         _ => throw new ArgumentOutOfRangeException(nameof(speed)),
     };
-}
-
-public sealed record DisplaySnapshot(
-    string ClassName,
-    IReadOnlyList<DisplayMessageDto> Messages,
-    DateTimeOffset? ServerNow,
-    bool IsOffline,
-    string EmptyStateText = "暂无留言");
-
-public sealed class UnconfiguredDisplayMessageSource : IDisplayMessageSource
-{
-    public Task<DisplaySnapshot> GetSnapshotAsync(CancellationToken cancellationToken = default)
-    {
-        cancellationToken.ThrowIfCancellationRequested();
-        return Task.FromResult(new DisplaySnapshot(
-            "留言板未绑定",
-            Array.Empty<DisplayMessageDto>(),
-            ServerNow: null,
-            IsOffline: true,
-            EmptyStateText: "设备同步尚未配置"));
-    }
 }

@@ -75,6 +75,12 @@ public sealed class DeviceDisplaySyncCoordinator : IDeviceDisplaySyncCoordinator
     public event Action<DisplaySyncState>? StateChanged;
     public event Action<DisplaySyncError>? ErrorOccurred;
 
+    /// <summary>
+    /// Part of the coordinator's contract; classroom photos belong to another version, and this
+    /// one never raises it.
+    /// </summary>
+    public event Action? PhotoRequested { add { } remove { } }
+
     public DisplaySyncState? CurrentState {
         get {
             lock (_stateLock) {

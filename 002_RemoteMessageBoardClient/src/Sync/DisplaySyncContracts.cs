@@ -5,6 +5,10 @@
  */
 namespace RemoteMessageBoard.Client.Sync;
 
+public sealed record DisplaySyncError(
+    DisplaySyncOperation Operation,
+    string ExceptionType);
+
 public sealed record DisplaySyncMessage(
     Guid Id,
     string Author,
@@ -21,6 +25,10 @@ public sealed record DisplaySnapshot(
     DateTimeOffset ServerNow,
     IReadOnlyList<DisplaySyncMessage> Messages);
 
+/// <summary>
+/// Exactly one of the factory shapes is expected: Upsert with both fields set, Remove with Message
+/// null.
+/// </summary>
 public sealed record DisplayDeltaEvent(
     long Cursor,
     DisplayDeltaOperation Operation,
@@ -29,7 +37,8 @@ public sealed record DisplayDeltaEvent(
     DateTimeOffset OccurredAt)
 {
     /// <summary>
-    /// Upsert takes MessageId from the message itself, so the two ids always match.
+    /// Upsert takes MessageId from the message itself, so the two ids always match and consumers
+    /// can key on MessageId for both operations.
     /// </summary>
     public static DisplayDeltaEvent Upsert(long cursor, DisplaySyncMessage message, DateTimeOffset occurredAt)
         => new(cursor, DisplayDeltaOperation.Upsert, message.Id, message, occurredAt);

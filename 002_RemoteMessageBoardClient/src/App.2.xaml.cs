@@ -1,9 +1,0 @@
-namespace RemoteMessageBoard.Client
-{
-    /// <summary>
-    /// Interaction logic for App.xaml
-    /// </summary>
-    public partial class App : System.Windows.Application
-    {
-    }
-}

@@ -1,0 +1,7 @@
+namespace RemoteMessageBoard.Client.Windowing;
+
+public enum WindowCloseDecision
+{
+    Hide,
+    Exit
+}
