@@ -43,5 +43,8 @@ public sealed class ManagementPinHasher
 /// <summary>Where the management PIN's credential is kept.</summary>
 public interface IManagementPinCredentialStore
 {
+    /// <summary>Null when no PIN has been set yet.</summary>
+    Task<ManagementPinCredential?> LoadAsync(CancellationToken cancellationToken = default);
+
     Task ReplaceAsync(ManagementPinCredential credential, CancellationToken cancellationToken = default);
 }
