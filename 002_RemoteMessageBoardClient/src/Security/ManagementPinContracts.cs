@@ -9,9 +9,10 @@ public interface IManagementPinVerifier
 /// <summary>Asks the user for the management PIN; the WPF dialog implements it.</summary>
 public interface IManagementPinPrompt
 {
-    /// returns null on cancel
+    /// <summary>The PIN as typed, or null on cancel; the error text, when given, shows above it.</summary>
     string? RequestPin(string? errorMessage);
-    /// returns null on cancel
+
+    /// <summary>A new PIN and its confirmation as typed, or null on cancel.</summary>
     (string Pin, string Confirmation)? RequestNewPin(string? errorMessage);
 }
 
