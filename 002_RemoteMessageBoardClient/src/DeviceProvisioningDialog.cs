@@ -62,7 +62,7 @@ internal sealed class DeviceProvisioningDialog
         // after the dialog exists, since those handlers close over it.
         System.Windows.Controls.StackPanel buttons = CreateButtons(out cancel, out confirm);
         content.Children.Add(buttons);
-        System.Windows.Window dialog = CreateDialog("设备首次绑定", content);
+        System.Windows.Window dialog = CreateDialog(_owner, "设备首次绑定", content);
         // Setting DialogResult closes the modal window and becomes the return value of
         // ShowDialog. Closing through the title bar yields false.
         cancel.Click += (_, _) => { dialog.DialogResult = false; };
@@ -81,16 +81,17 @@ internal sealed class DeviceProvisioningDialog
     /// <summary>
     /// Creates a non-resizable modal shell centred on the owning window.
     /// </summary>
+    /// <param name="owner">Owning window.</param>
     /// <param name="title">Dialog title.</param>
     /// <param name="content">Dialog content.</param>
     /// <returns>Owned modal dialog.</returns>
-    private System.Windows.Window CreateDialog(string title, object content)
+    internal static System.Windows.Window CreateDialog(System.Windows.Window owner, string title, object content)
     {
         // CenterOwner depends on Owner being set. WPF rejects an owner window that has never
         // been shown. The fixed width with height-only sizing lets the prompt text wrap.
         return new System.Windows.Window
         {
-            Owner = _owner,
+            Owner = owner,
             Title = title,
             Content = content,
             Width = 360,
@@ -107,7 +108,7 @@ internal sealed class DeviceProvisioningDialog
     /// <param name="cancel">Cancel button.</param>
     /// <param name="confirm">Confirm button.</param>
     /// <returns>Button row.</returns>
-    private static System.Windows.Controls.StackPanel CreateButtons(
+    internal static System.Windows.Controls.StackPanel CreateButtons(
         out System.Windows.Controls.Button cancel,
         out System.Windows.Controls.Button confirm)
     {
