@@ -686,10 +686,12 @@ public sealed class DeviceDisplaySyncCoordinator : IDeviceDisplaySyncCoordinator
             return;
         }
 
-        // Transient server or data failures keep the binding and show offline; other exceptions
-        // are rethrown with their original stack.
+        // Transient server, recovery or data failures keep the binding and show offline (the caller
+        // then falls back to a snapshot for recovery and bad data); other exceptions are rethrown
+        // with their original stack.
         if (exception is DeviceDisplayException
-                { Failure: DeviceDisplayFailure.ServerUnreachable or DeviceDisplayFailure.ServerError }
+                { Failure: DeviceDisplayFailure.ServerUnreachable or DeviceDisplayFailure.ServerError
+                    or DeviceDisplayFailure.RecoveryRequired }
             or InvalidDataException) {
             ReportError(operation, exception);
             MarkOfflineAndExpire(generation);
