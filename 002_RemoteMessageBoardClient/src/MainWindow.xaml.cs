@@ -172,7 +172,7 @@ public partial class MainWindow
 
             if (_deviceProvisioning is not null
                 && await _deviceProvisioning.GetStartupStateAsync(cancellationToken)
-                    == DeviceProvisioningStartupState.RequiresBinding
+                    == DeviceProvisioningStartupState.RequiresSetup
                 && _lifecycle.CanContinue(cancellationToken))
             {
                 await BindDeviceAsync();
@@ -769,7 +769,9 @@ public partial class MainWindow
             .GetName().Version?.ToString(3) ?? "1.0.8";
         HttpClient httpClient = new()
         {
-            BaseAddress = new("https://board.example"),
+            // REMOTE_MESSAGE_BOARD_SERVER points the client at another board server, such as
+            // stubs/BoardServer; without it the client talks to the school's own.
+            BaseAddress = new(Environment.GetEnvironmentVariable("REMOTE_MESSAGE_BOARD_SERVER") ?? "https://board.example"),
             Timeout = TimeSpan.FromSeconds(20),
         };
         JsonDeviceCredentialStore credentialStore = new();
@@ -846,9 +848,9 @@ public partial class MainWindow
             {
                 var quote = DailyQuoteCatalog.ForDay(_controller.ServerNow);
                 QuoteText.Text = quote.Text;
-                QuoteTranslationText.Text = quote.ChineseTranslation ?? string.Empty;
+                QuoteTranslationText.Text = quote.Translation ?? string.Empty;
                 QuoteCaption.Text = $"今日一句 · {quote.Source}";
-                QuoteTranslationText.Visibility = quote.ChineseTranslation is null
+                QuoteTranslationText.Visibility = quote.Translation is null
                     ? Visibility.Collapsed
                     : Visibility.Visible;
             }
