@@ -21,6 +21,9 @@ public class DeviceProvisioningCoordinatorTests : IDeviceBindingService, IManage
         return Task.FromResult(_reply);
     }
 
+    Task<ManagementPinCredential?> IManagementPinCredentialStore.LoadAsync(CancellationToken ct) =>
+        Task.FromResult(_pins.LastOrDefault());
+
     Task IManagementPinCredentialStore.ReplaceAsync(ManagementPinCredential credential, CancellationToken ct)
     {
         _onPinSave();
