@@ -11,8 +11,5 @@ public sealed record DisplayFeedState(
     IReadOnlyList<DisplayCard> Cards,
     Guid? ScrollAnchorMessageId = null)
 {
-    /// <summary>
-    /// Only the card count decides emptiness; a scroll anchor does not.
-    /// </summary>
     public bool IsEmpty => Cards.Count == 0;
 }
