@@ -94,11 +94,12 @@ public sealed class DisplayBoardController
             }
 
             var expiresAt = _messages.First(message => message.Id == id).ExpiresAt;
-            // Expired entries are dropped as each new one is saved, so the file does not grow.
+            // Entries expired by the server's clock, as Tick judges the cards, are dropped as each
+            // new one is saved, so the file does not grow.
             AcknowledgedMessage[] acknowledged =
             [
                 new(id, card.Revision, expiresAt),
-                .. (_acknowledged ?? []).Where(message => message.ExpiresAt > now)
+                .. (_acknowledged ?? []).Where(message => message.ExpiresAt > now + _serverOffset)
             ];
             await _acknowledgementStore.SaveAsync(acknowledged, cancellationToken);
             _acknowledged = acknowledged;

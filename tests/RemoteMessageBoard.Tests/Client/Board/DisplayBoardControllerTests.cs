@@ -53,7 +53,8 @@ public sealed class DisplayBoardControllerTests : IDisposable
     public async Task Acknowledged_revision_stays_hidden_until_a_new_revision()
     {
         var store = new JsonMessageAcknowledgementStore(_temp.File("acks.json"));
-        await store.SaveAsync([new(Guid.NewGuid(), 1, Now.AddMinutes(-1)), new(Guid.NewGuid(), 1, Now.AddHours(1))]);
+        // The first has expired by the server's clock, five minutes ahead, but not yet by the local one.
+        await store.SaveAsync([new(Guid.NewGuid(), 1, Now.AddMinutes(2)), new(Guid.NewGuid(), 1, Now.AddHours(1))]);
         Publish(DisplaySyncStatus.Online, Message());
         var controller = Controller();
         await controller.RefreshAsync(Now);
