@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.WebSockets;
+using Microsoft.AspNetCore.Http.Connections.Client;
 using Microsoft.AspNetCore.SignalR.Client;
 using RemoteMessageBoard.Client.Device;
 using RemoteMessageBoard.Client.Sync;
@@ -123,12 +124,13 @@ internal sealed class SignalRDeviceDisplayRealtimeClient : IDeviceDisplayRealtim
 
     /// <summary>
     /// Network failures: no answer, a dropped socket, a timeout, or a 5xx from a proxy in front of
-    /// a server that is down. SignalR wraps the failures of all its transports in one
-    /// AggregateException.
+    /// a server that is down. SignalR wraps the failure of each transport in a
+    /// TransportFailedException, and all of them in one AggregateException.
     /// </summary>
     private static bool IsNetworkFailure(Exception exception) => exception switch
     {
         AggregateException aggregate => aggregate.InnerExceptions.All(IsNetworkFailure),
+        TransportFailedException transport => transport.InnerException is { } inner && IsNetworkFailure(inner),
         HttpRequestException http => http.StatusCode is null or >= HttpStatusCode.InternalServerError,
         IOException or WebSocketException or TimeoutException or OperationCanceledException => true,
         _ => false

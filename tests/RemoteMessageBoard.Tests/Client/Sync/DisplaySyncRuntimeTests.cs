@@ -93,6 +93,36 @@ public sealed class DisplaySyncRuntimeTests
     }
 
     [Fact]
+    public async Task A_live_connection_whose_transports_fail_reports_closed_instead_of_throwing()
+    {
+        // The hub answers the negotiation, then a 503 on the connection itself, as a proxy would.
+        var free = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var address = new Uri($"http://127.0.0.1:{((IPEndPoint)free.LocalEndpoint).Port}/");
+        free.Stop();
+        using var hub = new HttpListener { Prefixes = { address.ToString() } };
+        hub.Start();
+        _ = Task.Run(async () =>
+        {
+            while (await hub.GetContextAsync() is { } context)
+            {
+                if (context.Request.Url!.AbsolutePath.EndsWith("/negotiate"))
+                    context.Response.OutputStream.Write("""{"connectionId":"a","connectionToken":"b","negotiateVersion":1,"availableTransports":[{"transport":"LongPolling","transferFormats":["Text","Binary"]}]}"""u8);
+                else
+                    context.Response.StatusCode = 503;
+                context.Response.Close();
+            }
+        });
+        await using var client = new SignalRDeviceDisplayRealtimeClientFactory(address, "1.0.8").Create(Binding);
+        var closed = false;
+        client.Closed += () => closed = true;
+
+        await client.StartAsync(default);
+
+        Assert.True(closed);
+    }
+
+    [Fact]
     public async Task The_credential_store_keeps_its_device_id_across_a_cleared_binding()
     {
         using var folder = new TempDirectory();
