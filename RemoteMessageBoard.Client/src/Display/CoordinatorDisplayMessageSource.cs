@@ -68,7 +68,7 @@ public sealed class CoordinatorDisplayMessageSource : IDisplayMessageSource, IAs
             : state.Messages.Select(MapMessage).ToArray();
         // Only Online counts as connected. Any status not listed falls through to the syncing
         // text.
-        var (isOffline, message) = state.Status switch
+        var (isOffline, emptyStateText) = state.Status switch
         {
             DisplaySyncStatus.Online => (false, "暂无留言"),
             DisplaySyncStatus.Offline => (true, "网络已断开，正在显示本地缓存"),
@@ -82,7 +82,7 @@ public sealed class CoordinatorDisplayMessageSource : IDisplayMessageSource, IAs
             messages,
             _timeProvider.GetUtcNow() + state.ServerOffset,
             isOffline,
-            message);
+            emptyStateText);
     }
 
     private static DisplayMessageDto MapMessage(DisplaySyncMessage message) => new(

@@ -51,18 +51,18 @@ public static class DailyQuoteCatalog
                 throw new InvalidOperationException("每日格言格式不正确。");
             }
 
-            var (language, first, second, source) = (parts[0], parts[1], parts[2], parts[3]);
+            var (language, text, translation, source) = (parts[0], parts[1], parts[2], parts[3]);
             // Each line feeds both lists with text and translation swapped. The translated side's
             // source gets a prefix.
             if (language == "zh")
             {
-                chinese.Add(new DailyQuote(first, second, source));
-                english.Add(new DailyQuote(second, first, $"译自{source}"));
+                chinese.Add(new DailyQuote(text, translation, source));
+                english.Add(new DailyQuote(translation, text, $"译自{source}"));
             }
             else if (language == "en")
             {
-                chinese.Add(new DailyQuote(second, first, $"译自{source}"));
-                english.Add(new DailyQuote(first, second, source));
+                chinese.Add(new DailyQuote(translation, text, $"译自{source}"));
+                english.Add(new DailyQuote(text, translation, source));
             }
             else
             {

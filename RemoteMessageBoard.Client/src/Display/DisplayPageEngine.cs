@@ -54,7 +54,7 @@ public sealed class DisplayPageEngine
         // repaging.
         var visibleAnchorId = CurrentPage is null ? null : (Guid?)_cardIds[CurrentPage.StartIndex];
         // A new first card that was not in the old list jumps back to page 0.
-        var top = cardIds.Count > 0 && !_cardIds.Contains(cardIds[0]);
+        var isReplacement = cardIds.Count > 0 && !_cardIds.Contains(cardIds[0]);
         var pages = new List<DisplayPage>();
         var start = 0;
         var height = 0d;
@@ -75,15 +75,14 @@ public sealed class DisplayPageEngine
 
         _cardIds = cardIds.ToArray();
         _pages = pages;
-        if (top || PageCount == 0)
+        if (isReplacement || PageCount == 0)
         {
             PageIndex = 0;
             _elapsed = TimeSpan.Zero;
         }
         else if (visibleAnchorId is { } anchor)
         {
-            var cards = _cardIds.ToArray();
-            var cardIndex = Array.IndexOf(cards, anchor);
+            var cardIndex = Array.IndexOf(_cardIds.ToArray(), anchor);
             // If the anchor card is gone, the old index is kept but clamped to the last page.
             PageIndex = cardIndex < 0 ? Math.Min(PageIndex, PageCount - 1) : pages.FindIndex(page => cardIndex >= page.StartIndex && cardIndex < page.StartIndex + page.Count);
         }
@@ -103,8 +102,8 @@ public sealed class DisplayPageEngine
         // 大跨度推进（如从 UI 计时暂停中恢复）时直接跳转，避免逐页循环。
         // Several pages may pass in one call. At 25 s per page, 60 s moves two pages and carries
         // 10 s.
-        var complete = _elapsed.Ticks / duration.Ticks;
-        PageIndex = (int)((PageIndex + complete) % PageCount);
+        var steps = _elapsed.Ticks / duration.Ticks;
+        PageIndex = (int)((PageIndex + steps) % PageCount);
         _elapsed = TimeSpan.FromTicks(_elapsed.Ticks % duration.Ticks);
     }
 

@@ -437,11 +437,11 @@ public sealed class DeviceDisplaySyncCoordinator : IDeviceDisplaySyncCoordinator
             return;
         }
 
-        var cached = CurrentState;
-        if (cached is not null) {
+        var current = CurrentState;
+        if (current is not null) {
             // The terminal state is published before cleanup so the display empties at once.
             Publish(
-                cached with {
+                current with {
                     Messages = [],
                     Status = status
                 },
@@ -449,8 +449,8 @@ public sealed class DeviceDisplaySyncCoordinator : IDeviceDisplaySyncCoordinator
                 allowStopped: true);
         }
         else if (credential is not null) {
-            // With no cached state, a placeholder with an empty token, zero cursor and no messages
-            // still carries the binding ids and status.
+            // With no current state, a placeholder with an empty class name, zero cursor and no
+            // messages still carries the binding ids and status.
             Publish(
                 new DisplaySyncState(
                     credential.BindingId,
