@@ -60,8 +60,7 @@ internal sealed class DeviceProvisioningDialog
         System.Windows.Controls.Button confirm;
         // The buttons come back through out parameters so their Click handlers can be wired
         // after the dialog exists, since those handlers close over it.
-        System.Windows.Controls.StackPanel buttons = CreateButtons(out cancel, out confirm);
-        content.Children.Add(buttons);
+        content.Children.Add(CreateButtons(out cancel, out confirm));
         System.Windows.Window dialog = CreateDialog(_owner, "设备首次绑定", content);
         // Setting DialogResult closes the modal window and becomes the return value of
         // ShowDialog. Closing through the title bar yields false.

@@ -62,7 +62,7 @@ public partial class MainWindow
             new DisplayBoardController(runtimeServices.DisplaySource, new JsonClientSettingsStore()),
             new WindowsWindowExtendedStyleAccessor(),
             new WindowsUserStartupRegistration(),
-            ((IManagementPinVerifier)runtimeServices.PinStore, (IManagementPinCredentialStore)runtimeServices.PinStore, runtimeServices.PinHasher),
+            (runtimeServices.PinStore, runtimeServices.PinStore, runtimeServices.PinHasher),
             CreateDeviceServices(runtimeServices),
             runtimeServices.DisplaySync)
     {
@@ -1057,7 +1057,7 @@ public partial class MainWindow
     /// </summary>
     private async void OnConfirmReceivedClick(object sender, RoutedEventArgs eventArgs)
     {
-        if (sender is not Button { CommandParameter: Guid id })
+        if (sender is not Button { CommandParameter: Guid id } button)
         {
             return;
         }
@@ -1066,7 +1066,6 @@ public partial class MainWindow
             return;
         }
 
-        var button = (Button)sender;
         button.IsEnabled = false;
         try
         {

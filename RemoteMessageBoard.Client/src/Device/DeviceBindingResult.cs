@@ -34,9 +34,9 @@ public sealed class DeviceBindingResult
     /// <param name="failure">具体失败原因；不得为零值。</param>
     public static DeviceBindingResult Rejected(DeviceBindingFailure failure)
     {
-        // Zero is rejected so every failed result carries a nonzero reason and never looks like
+        // None is rejected so every failed result carries a real reason and never looks like
         // success.
-        if ((int)failure == 0)
+        if (failure == DeviceBindingFailure.None)
         {
             throw new ArgumentOutOfRangeException(nameof(failure));
         }
